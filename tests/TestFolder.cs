@@ -37,7 +37,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             Directory.CreateDirectory(MinidumpFolder);
             Directory.CreateDirectory(Path.Combine(Root, "System32", "drivers"));
             Directory.CreateDirectory(Path.Combine(Root, "tools", "x64"));
-            File.Copy("dumpchk.exe", Path.Combine(Root, "tools", "x64", "dumpchk.exe"));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dumpchk.exe"), Path.Combine(Root, "tools", "x64", "dumpchk.exe"));
             State = new ProviderStateFile(Path.Combine(Root, "DriverCrash.state"));
             DriverQuery.m_driverQueryFile = Path.Combine(Root, "DriverCrashQuery.dat");
             Environment.SetEnvironmentVariable("SystemRoot", Root);
