@@ -71,13 +71,46 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         }
 
         [Fact]
-        public void ReportWithoutStopCodeEndsAsErrorEvent()
+        public void UnparsableReportIsReportedAndTheOtherRecordsAreStillSaved()
         {
-            WriteDump("A.dmp", "Debug session time: Wed Dec 23 10:15:30.123 2026 (UTC + 0:00)");
+            WriteDump("A.dmp", Report());
+            WriteDump("B.dmp", "BugCheckCode");
 
-            var events = NewEvents(() => Assert.Empty(Collect(new SignedDriverCrashProvider())));
+            var records = new System.Collections.Generic.List<JObject>();
+            var events = NewEvents(() => records = Collect(new SignedDriverCrashProvider()));
 
-            Assert.Contains(events, entry => entry.InstanceId == (long)WindowsEventCodes.ERROR_DRIVER_CRASH_PROVIDER && entry.EntryType == System.Diagnostics.EventLogEntryType.Error);
+            Assert.Equal("1e", (string)records.Single()["1"]);
+            Assert.Contains(events, entry => entry.InstanceId == (long)WindowsEventCodes.ERROR_DRIVER_CRASH_PROVIDER);
+            Assert.Empty(Directory.GetFiles(MinidumpFolder));
+            Assert.Equal(2, State.ReadFile().Split(new[] { Environment.NewLine }, StringSplitOptions.None).Length);
+        }
+
+        [Fact]
+        public void ReportsWithoutStopCodeOrUtcMarkerStillGiveRecords()
+        {
+            string dump = WriteDump("A.dmp", "Loading Dump File");
+            DateTime fileTime = File.GetLastWriteTime(dump);
+            JObject record = Collect(new SignedDriverCrashProvider()).Single();
+            Assert.Null((string)record["1"]);
+            Assert.Equal(fileTime, (DateTime)record["DateTime"]);
+
+            WriteDump("B.dmp", Report().Select(line => line.Split('(')[0]).ToArray());
+            Assert.Equal(new DateTime(2026, 12, 23, 10, 15, 30, 123), (DateTime)Collect(new SignedDriverCrashProvider()).Single()["DateTime"]);
+        }
+
+        [Fact]
+        public void StacksWithoutADriverFrameOrOffsetStillGiveRecords()
+        {
+            WriteDump("A.dmp", Report(new[] { CallSiteHeader }.Concat(Enumerable.Repeat("WARNING: Stack unwind information not available.", 8)).ToArray()));
+            Assert.Null((string)Collect(new SignedDriverCrashProvider()).Single()["6"]);
+
+            WriteDump("B.dmp", Report(CallSiteHeader, "WARNING: Stack unwind information not available."));
+            Assert.Null((string)Collect(new SignedDriverCrashProvider()).Single()["6"]);
+
+            WriteDump("C.dmp", Report(CallSiteHeader, Frame("0xfffff80012345678")));
+            JObject record = Collect(new SignedDriverCrashProvider()).Single();
+            Assert.Equal("0xfffff80012345678", (string)record["6"]);
+            Assert.Null((string)record["8"]);
         }
     }
 }

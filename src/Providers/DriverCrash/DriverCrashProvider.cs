@@ -83,7 +83,18 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                     // skipped and stays on disk.
                     if (!previousDataClasses.Contains(fileInfo.Name))
                     {
-                        DriverCrashDataClass dataClass = ParseMinidump(fileInfo);
+                        DriverCrashDataClass dataClass = null;
+                        try
+                        {
+                            dataClass = ParseMinidump(fileInfo);
+                        }
+                        catch (Exception e)
+                        {
+                            // A report that can't be parsed gives no record, and the records of
+                            // the other dumps are still saved.
+                            LOG.Warn($"Exception while parsing minidump {fileInfo.Name}", e);
+                            LogWindowsEventWarning($"Exception while parsing minidump {fileInfo.Name}: {e.Message}", DefaultErrorCode);
+                        }
                         if (dataClass != null)
                         {
                             dataClassesToWrite.Add(dataClass);
@@ -161,6 +172,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                 // output pipe buffer fills.
                 parserStdOutput = parserProcess.StandardOutput.ReadToEnd();
                 parserProcess.WaitForExit();
+                parserProcess.Dispose();
             }
             var parserLines = parserStdOutput.Split(new[] { Environment.NewLine }, StringSplitOptions.None).ToList();
             string driver_NtoskernelName = null;
@@ -178,21 +190,22 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
             }
 
             // Each field takes the second space-separated token of the first line with that
-            // prefix, e.g. a line "BugCheckCode  1e" gives "1e".
+            // prefix, e.g. a line "BugCheckCode  1e" gives "1e", and stays null without such a line.
             DriverCrashDataClass dataClass = new DriverCrashDataClass
             {
-                BugCheckCode = parserLines.Find(line => line.StartsWith("BugCheckCode")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
-                BugCheckParameter1 = parserLines.Find(line => line.StartsWith("BugCheckParameter1")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
-                BugCheckParameter2 = parserLines.Find(line => line.StartsWith("BugCheckParameter2")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
-                BugCheckParameter3 = parserLines.Find(line => line.StartsWith("BugCheckParameter3")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
-                BugCheckParameter4 = parserLines.Find(line => line.StartsWith("BugCheckParameter4")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
+                BugCheckCode = parserLines.Find(line => line.StartsWith("BugCheckCode"))?.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
+                BugCheckParameter1 = parserLines.Find(line => line.StartsWith("BugCheckParameter1"))?.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
+                BugCheckParameter2 = parserLines.Find(line => line.StartsWith("BugCheckParameter2"))?.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
+                BugCheckParameter3 = parserLines.Find(line => line.StartsWith("BugCheckParameter3"))?.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
+                BugCheckParameter4 = parserLines.Find(line => line.StartsWith("BugCheckParameter4"))?.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1],
             };
 
             var debugSessionTimeIdentifier = "Debug session time:";
-            string dateString = parserLines.Find(line => line.StartsWith(debugSessionTimeIdentifier));
-            // Cuts the line at "(UTC" and strips the prefix, leaving only the weekday, month, day,
-            // time and year text for parsing.
-            dateString = dateString.Remove(dateString.IndexOf("(UTC")); //Truncate UTC bit
+            // Without such a line the text is empty, so the file time is used.
+            string dateString = parserLines.Find(line => line.StartsWith(debugSessionTimeIdentifier)) ?? debugSessionTimeIdentifier;
+            // Cuts the line at "(UTC", when it holds one, and strips the prefix, leaving only the
+            // weekday, month, day, time and year text for parsing.
+            dateString = dateString.Split(new[] { "(UTC" }, StringSplitOptions.None)[0]; //Truncate UTC bit
             dateString = dateString.Remove(0, debugSessionTimeIdentifier.Length).Trim();
             // The first format takes a day after one space and the second a day after two spaces.
             // FFF accepts zero to three fraction digits, and the result is taken as local time.
@@ -217,7 +230,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
             // to determine" values.
             if (callsiteLine > 0)
             {
-                string driver = null;
+                string driver = string.Empty;
                 string result = null;
 
                 try {
@@ -289,11 +302,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                 catch (Exception ex)
                 {
                     // On any exception during the scan, the driver name is taken again from the
-                    // first line below the header.
+                    // first line below the header, when it has a call-site field.
                     LOG.Warn($"Error occured while traversing through the dump file - 8 lines module. Error: {ex.InnerException}");
                     LogWindowsEventWarning($"Error occured while traversing through the dump file - 8 lines module. Error: {ex.InnerException}", WindowsEventCodes.ERROR_DRIVER_CRASH_8_LINES_PROCESS_MINIDUMP_FILE);
                     result = (parserLines[callsiteLine + 1]);
-                    driver = result.Split(':')[2].Trim().Split('+')[0];
+                    driver = result.Split(':').ElementAtOrDefault(2)?.Trim().Split('+')[0] ?? driver;
                 }
                 
                 //if unable to parse driver name in 'result var
@@ -312,13 +325,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                 }
 
                 // Otherwise such a frame falls back to the first line below the header: driver
-                // before '+', offset after it, and version from the drivers subfolder.
+                // before '+', offset after it or null, and version from the drivers subfolder.
                 if ((driver.Equals("nt") || driver.StartsWith("0x") || driver.StartsWith("fff")) && driver_NtoskernelName == null)
                 {
                     result = (parserLines[callsiteLine + 1]);
                     driver = result.Split(':')[2].Trim().Split('+')[0];
                     dataClass.CausedByDriver = driver;
-                    dataClass.CrashOffset = result.Split(':')[2].Trim().Split('+')[1];
+                    dataClass.CrashOffset = result.Split(':')[2].Trim().Split('+').ElementAtOrDefault(1);
                     string fileFullPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "drivers", driver + ".sys");
 
                     FileInfo fileToDetect = new FileInfo(fileFullPath);

@@ -16,6 +16,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using ILog = IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper.ILog;
 using LogManager = IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper.LogManager;
 
@@ -45,7 +46,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
         /// holds the buffer size on entry and the version length on return.
         /// </summary>
         [DllImport("msi.dll", CharSet = CharSet.Auto, SetLastError = true)]
-        private static extern int MsiGetFileVersion(string szFilePath, string lpVersionBuf, ref int pcchVersionBuf, string lpLangBuf, ref int pcchLangBuf);
+        private static extern int MsiGetFileVersion(string szFilePath, StringBuilder lpVersionBuf, ref int pcchVersionBuf, string lpLangBuf, ref int pcchLangBuf);
 
         /// <summary>
         /// Tries the cache file if it exists; otherwise it builds the cache and searches it when
@@ -95,7 +96,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
             {
                 LOG.Info("Getting driver version");
                 int Length = 255;
-                string VersionBuffer = new string(' ', Length);
+                StringBuilder VersionBuffer = new StringBuilder(Length);
                 int Lang = 0;
                 // Strips a leading \??\ prefix, e.g. "\??\C:\Windows\x.sys" becomes
                 // "C:\Windows\x.sys", so the API receives a plain path.
@@ -106,11 +107,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                 }
 
                 // Length starts at 255, the buffer size; on success it holds the version's
-                // character count, which Substring then uses.
+                // character count, which ToString then uses.
                 int retval = MsiGetFileVersion(path, VersionBuffer, ref Length, null, ref Lang);
                 if (retval == ERROR_SUCCESS && Length > 0)
                 {
-                    string driverVersion = VersionBuffer.Substring(0, Length);
+                    string driverVersion = VersionBuffer.ToString(0, Length);
                     LOG.Info("Driver version fetched :" + driverVersion + ":");
                     return driverVersion;
                 }
@@ -246,6 +247,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                         p.StartInfo.FileName = "driverquery.exe";
                         p.StartInfo.Arguments = " /v /FO List";
                         p.StartInfo.RedirectStandardOutput = true;
+                        p.StartInfo.RedirectStandardError = true;
                         p.StartInfo.RedirectStandardInput = true;
                         p.StartInfo.UseShellExecute = false;
                         p.StartInfo.CreateNoWindow = true;
@@ -254,7 +256,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                         // We need to read the output at this point
                         driverquery = p.StandardOutput.ReadToEnd();
                         p.WaitForExit();
-                        var exiterror = p.StandardOutput.ReadToEnd();
+                        var exiterror = p.StandardError.ReadToEnd();
                         if (!string.IsNullOrEmpty(exiterror))
                         {
                             driverquery = driverquery + exiterror;
