@@ -49,7 +49,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
         public override WindowsEventCodes DefaultErrorCode => WindowsEventCodes.ERROR_DRIVER_CRASH_PROVIDER;
 
         public override void CollectNewDataClasses(ProviderStateFile providerStateFile,
-            IDataClassCollector dataClassColector)
+            IDataClassCollector dataClassCollector)
         {
             // Chooses the checker build by OS bitness, e.g. 64-bit Windows gives
             // <ProviderDataSourceFolder>\x64\dumpchk.exe.
@@ -72,7 +72,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                 string data = providerStateFile.ReadFile();
                 // The state holds one dump file name per line; empty lines are dropped, and a null
                 // read is treated as no dump handled yet.
-                List<string> previousDataClasses = data != null ? data.Split(new[] {Environment.NewLine}, StringSplitOptions.RemoveEmptyEntries).ToList() : new List<string>();
+                List<string> previousFileNames = data != null ? data.Split(new[] {Environment.NewLine}, StringSplitOptions.RemoveEmptyEntries).ToList() : new List<string>();
 
                 foreach (FileInfo fileInfo in files)
                 {
@@ -81,7 +81,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                     currentFileNames.Add(fileInfo.Name);
                     // Names are matched exactly and case-sensitively; a dump already listed is
                     // skipped and stays on disk.
-                    if (!previousDataClasses.Contains(fileInfo.Name))
+                    if (!previousFileNames.Contains(fileInfo.Name))
                     {
                         DriverCrashDataClass dataClass = null;
                         try
@@ -108,7 +108,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
 
                 // Passes the new records and the joined current names, e.g. "A.dmp\r\nB.dmp", to
                 // the base class, which pairs them with the state file and collector.
-                CollectAndSaveInProviderState(dataClassesToWrite, providerStateFile, dataClassColector, string.Join(Environment.NewLine, currentFileNames));
+                CollectAndSaveInProviderState(dataClassesToWrite, providerStateFile, dataClassCollector, string.Join(Environment.NewLine, currentFileNames));
             }
         }
 
@@ -132,7 +132,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
             }
             catch (Exception e)
             {
-                LOG.Warn($"Exception while finding minidump files", e);
+                LOG.Warn("Exception while finding minidump files", e);
             }
 
             LOG.Warn("Unable to determine minidump folder from registry");
@@ -175,18 +175,18 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                 parserProcess.Dispose();
             }
             var parserLines = parserStdOutput.Split(new[] { Environment.NewLine }, StringSplitOptions.None).ToList();
-            string driver_NtoskernelName = null;
+            string ntoskrnlDriverName = null;
             
             try
             {
                 if (parserLines.Exists(line => line.StartsWith(defaultDriverString)))
                 {
-                    driver_NtoskernelName = "ntoskrnl";
+                    ntoskrnlDriverName = "ntoskrnl";
                 }
             }
             catch (Exception)
             {
-                driver_NtoskernelName = null;
+                ntoskrnlDriverName = null;
             }
 
             // Each field takes the second space-separated token of the first line with that
@@ -221,7 +221,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
 
             // Index of the exact call-site header of the stack listing, or -1 when the output has
             // none.
-            int callsiteLine = parserLines.FindIndex(line => line == $"RetAddr           : Args to Child                                                           : Call Site");
+            int callsiteLine = parserLines.FindIndex(line => line == "RetAddr           : Args to Child                                                           : Call Site");
 
             // Only the first 8 lines below the header are scanned for a frame.
             int NoOfLinesToCheck = 8;
@@ -236,7 +236,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                 try {
                     for (int i = 1; i <= NoOfLinesToCheck; i++)
                     {
-                        result = (parserLines[callsiteLine + i]);
+                        result = parserLines[callsiteLine + i];
                         // Frame lines begin with an fff or 000 address, and the third
                         // colon-separated field is the call site. For example, "mydrv+0x1a2b"
                         // gives driver "mydrv" and offset "0x1a2b".
@@ -263,11 +263,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                                 // The DriverQuery path cache is tried first. Only when it yields
                                 // no version are <driver>.sys in the system folder's drivers
                                 // subfolder and then in the system folder itself checked.
-                                DriverQuery driverFile = new DriverQuery();
-                                var fileInfo = driverFile.GetDriverPath(driver);
-                                if (!string.IsNullOrEmpty(fileInfo))
+                                DriverQuery driverQuery = new DriverQuery();
+                                string driverPath = driverQuery.GetDriverPath(driver);
+                                if (!string.IsNullOrEmpty(driverPath))
                                 {
-                                    dataClass.DriverVersion = driverFile.GetDriverVersion(fileInfo);
+                                    dataClass.DriverVersion = driverQuery.GetDriverVersion(driverPath);
                                 }
                                 if (!string.IsNullOrEmpty(dataClass.DriverVersion))
                                     break;
@@ -276,13 +276,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                                 {
                                     string fileFullPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "drivers", driver + ".sys");
 
-                                    FileInfo fileToDetect = new FileInfo(fileFullPath);
                                     dataClass.DriverVersion = File.Exists(fileFullPath) ? FileVersionInfo.GetVersionInfo(fileFullPath).FileVersion : "Driver Not Found";
                                     if (dataClass.DriverVersion.Equals("Driver Not Found"))
                                     {
                                         LOG.Debug("Trying to find the .sys file in the parent folder as it has not found in Driver folder.");
                                         string fileFullPath1 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), driver + ".sys");
-                                        FileInfo fileToDetect1 = new FileInfo(fileFullPath1);
                                         dataClass.DriverVersion = File.Exists(fileFullPath1) ? FileVersionInfo.GetVersionInfo(fileFullPath1).FileVersion : "Driver Not Found";
                                     }
 
@@ -305,19 +303,18 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                     // first line below the header, when it has a call-site field.
                     LOG.Warn($"Error occured while traversing through the dump file - 8 lines module. Error: {ex.InnerException}");
                     LogWindowsEventWarning($"Error occured while traversing through the dump file - 8 lines module. Error: {ex.InnerException}", WindowsEventCodes.ERROR_DRIVER_CRASH_8_LINES_PROCESS_MINIDUMP_FILE);
-                    result = (parserLines[callsiteLine + 1]);
+                    result = parserLines[callsiteLine + 1];
                     driver = result.Split(':').ElementAtOrDefault(2)?.Trim().Split('+')[0] ?? driver;
                 }
                 
                 //if unable to parse driver name in 'result var
                 if (driver.Equals("nt") || driver.StartsWith("0x") || driver.StartsWith("fff"))
                 {
-                    if(driver_NtoskernelName != null)
+                    if(ntoskrnlDriverName != null)
                     {
-                        dataClass.CausedByDriver = driver_NtoskernelName;
+                        dataClass.CausedByDriver = ntoskrnlDriverName;
                         dataClass.CrashOffset = null;
-                        string fileFullPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), driver_NtoskernelName + ".exe");
-                        FileInfo fileToDetect = new FileInfo(fileFullPath);
+                        string fileFullPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), ntoskrnlDriverName + ".exe");
                         dataClass.DriverVersion = File.Exists(fileFullPath) ? FileVersionInfo.GetVersionInfo(fileFullPath).FileVersion : "Driver Not Found";
                         return dataClass;
                     }
@@ -326,15 +323,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
 
                 // Otherwise such a frame falls back to the first line below the header: driver
                 // before '+', offset after it or null, and version from the drivers subfolder.
-                if ((driver.Equals("nt") || driver.StartsWith("0x") || driver.StartsWith("fff")) && driver_NtoskernelName == null)
+                if ((driver.Equals("nt") || driver.StartsWith("0x") || driver.StartsWith("fff")) && ntoskrnlDriverName == null)
                 {
-                    result = (parserLines[callsiteLine + 1]);
+                    result = parserLines[callsiteLine + 1];
                     driver = result.Split(':')[2].Trim().Split('+')[0];
                     dataClass.CausedByDriver = driver;
                     dataClass.CrashOffset = result.Split(':')[2].Trim().Split('+').ElementAtOrDefault(1);
                     string fileFullPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "drivers", driver + ".sys");
 
-                    FileInfo fileToDetect = new FileInfo(fileFullPath);
                     dataClass.DriverVersion = File.Exists(fileFullPath) ? FileVersionInfo.GetVersionInfo(fileFullPath).FileVersion : "Driver Not Found";
                     return dataClass;
                 }
