@@ -69,7 +69,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                 if (string.IsNullOrEmpty(driverPath))
                 {
                     LOG.Info("Driver not found do a manual search and update query file:");
-                    driverPath = SearchMannual(causedbyDriver);
+                    driverPath = SearchManual(causedbyDriver);
                     if (!string.IsNullOrEmpty(driverPath))
                     {
                         UpdateQueryFile(driverPath);
@@ -100,10 +100,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
                 int Lang = 0;
                 // Strips a leading \??\ prefix, e.g. "\??\C:\Windows\x.sys" becomes
                 // "C:\Windows\x.sys", so the API receives a plain path.
-                string szValName = "\\??\\";
-                if (path.StartsWith(szValName))
+                string ntPathPrefix = "\\??\\";
+                if (path.StartsWith(ntPathPrefix))
                 {
-                    path = path.Substring(szValName.Length, path.Length - szValName.Length);
+                    path = path.Substring(ntPathPrefix.Length, path.Length - ntPathPrefix.Length);
                 }
 
                 // Length starts at 255, the buffer size; on success it holds the version's
@@ -156,7 +156,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.DriverCrash
         /// &lt;driverName&gt;.sys; the first existing file wins. A folder that throws is logged and
         /// skipped.
         /// </summary>
-        private string SearchMannual(string driverName)
+        private string SearchManual(string driverName)
         {
             var paths = ConfigUtil.Instance.DriverPaths;
             foreach (var path in paths)
